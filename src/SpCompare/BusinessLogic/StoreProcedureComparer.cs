@@ -499,13 +499,14 @@ namespace SpCompare.BusinessLogic
 
         private string GetDbNameFromConnString(string connString)
         {
-            // Returns "" when there is no Initial Catalog. The value runs to the next ';'. When no
-            // ';' follows, the negative length is clamped to 0, so that case also yields "".
+            // Returns "" when there is no Initial Catalog. The value runs to the next ';', or to
+            // the end of the string when no ';' follows.
             int i = connString.IndexOf("Initial Catalog=", StringComparison.InvariantCultureIgnoreCase);
             if (i != -1)
             {
                 // 16 is the length of "Initial Catalog=".
-                return connString.Substring(i + 16, Math.Max(0, connString.IndexOf(";", i + 16) - i - 16)).Trim();
+                int end = connString.IndexOf(";", i + 16);
+                return connString.Substring(i + 16, (end == -1 ? connString.Length : end) - i - 16).Trim();
             }
             else
             {
