@@ -21,7 +21,7 @@ namespace System.Data.OleDb
 
         private const RegexOptions Options = RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.CultureInvariant;
         private static readonly Regex GoLine = new Regex(@"^[ \t]*GO[ \t]*(?:\r?\n|$)", Options | RegexOptions.Multiline);
-        private static readonly Regex Definition = new Regex(@"\A(\s|--[^\n]*|/\*.*?\*/)*CREATE\s+(?<kind>TABLE|VIEW|PROCEDURE|PROC|FUNCTION|TRIGGER)\s+((?<schema>\[[^\]]+\]|\w+)\s*\.\s*)?(?<name>\[[^\]]+\]|\w+)", Options);
+        private static readonly Regex Definition = new Regex(@"\A(\s|--[^\n]*|/\*.*?\*/)*CREATE\s+(?<kind>TABLE|VIEW|PROCEDURE|PROC|FUNCTION|TRIGGER)\s+((\[(?<schema>[^\]]+)\]|(?<schema>\w+))\s*\.\s*)?(\[(?<name>[^\]]+)\]|(?<name>\w+))", Options);
         private static readonly Regex HeaderEnd = new Regex(@"\bAS\b", Options);
         private static readonly Regex BracketedName = new Regex(@"^\s*\[(?<schema>([^\]]|\]\])*)\]\.\[(?<name>([^\]]|\]\])*)\]\s*$", Options);
         private static readonly Regex SysObjects = new Regex(@"^\s*SELECT\s+type\s*,.*\bFROM\s+sysobjects\s+WHERE\s+type\s+in\s*\((?<types>[^)]*)\)", Options);
@@ -57,8 +57,8 @@ namespace System.Data.OleDb
                 this.objects.Add(new DatabaseObject
                 {
                     Type = type,
-                    Schema = m.Groups["schema"].Success ? Unbracket(m.Groups["schema"].Value) : "dbo",
-                    Name = Unbracket(m.Groups["name"].Value),
+                    Schema = m.Groups["schema"].Success ? m.Groups["schema"].Value : "dbo",
+                    Name = m.Groups["name"].Value,
                     Text = batch,
                     Encrypted = Regex.IsMatch(header, @"\bWITH\s+ENCRYPTION\b", Options)
                 });
@@ -74,7 +74,7 @@ namespace System.Data.OleDb
                 // One row per line, each keeping its line break; none for an encrypted object.
                 string objectName = (string)parameters["@objname"];
                 m = BracketedName.Match(objectName);
-                DatabaseObject o = m.Success ? this.Find(Unbracket(m.Groups["schema"].Value), Unbracket(m.Groups["name"].Value)) : null;
+                DatabaseObject o = m.Success ? this.Find(Unescape(m.Groups["schema"].Value), Unescape(m.Groups["name"].Value)) : null;
                 if (o == null)
                     throw new OleDbException("The object '" + objectName + "' does not exist in database '" + this.name + "' or is invalid for this operation.");
                 if (!o.Encrypted)
@@ -96,7 +96,7 @@ namespace System.Data.OleDb
             else if (Regex.IsMatch(text, @"^\s*SET\s+SHOWPLAN_XML\s+ON\s*$", Options))
                 connection.ShowPlan = true;
             else if (connection.ShowPlan && (m = BracketedName.Match(text)).Success)
-                this.Compile(Unbracket(m.Groups["schema"].Value), Unbracket(m.Groups["name"].Value));
+                this.Compile(Unescape(m.Groups["schema"].Value), Unescape(m.Groups["name"].Value));
             else
                 throw new OleDbException("Incorrect syntax near '" + text.Trim().Split(' ')[0] + "'.");
             return rows;
@@ -132,9 +132,12 @@ namespace System.Data.OleDb
             return this.objects.FirstOrDefault(o => string.Equals(o.Schema, schema, StringComparison.OrdinalIgnoreCase) && string.Equals(o.Name, objectName, StringComparison.OrdinalIgnoreCase));
         }
 
-        private static string Unbracket(string identifier)
+        /// <summary>
+        /// The name inside "[...]", where "]]" stands for "]".
+        /// </summary>
+        private static string Unescape(string bracketedName)
         {
-            return identifier.StartsWith("[") ? identifier.Substring(1, identifier.Length - 2) : identifier.Replace("]]", "]");
+            return bracketedName.Replace("]]", "]");
         }
     }
 }
