@@ -97,7 +97,7 @@ namespace Tests
             File.WriteAllLines(split, File.ReadAllLines(split).Take(1));
 
             Assert.Equal(-2, FolderManager.ValidateIndexFiles(this.folder));
-            Assert.StartsWith(First, FolderManager.ReadAllText(this.folder, "a.sql"));
+            Assert.Equal(First, FolderManager.ReadAllText(this.folder, "a.sql"));
             Assert.Equal(Second, FolderManager.ReadAllText(this.folder, "b.sql"));
         }
 

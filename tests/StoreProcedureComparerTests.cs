@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using SpCompare.BusinessLogic;
 using Xunit;
 
@@ -30,7 +32,8 @@ namespace Tests
 
         private string Compare(string source, string target, bool checkPlan, string file = "SpCompare.Sales.Result.txt")
         {
-            new StoreProcedureComparer().CompareAsync(source, target, checkPlan, Path.Combine(this.root, "out"), Path.Combine(this.root, "scripts"), true).Wait();
+            // The run goes on a task of its own, so that a run that hangs fails its test.
+            Assert.True(Task.Run(() => new StoreProcedureComparer().CompareAsync(source, target, checkPlan, Path.Combine(this.root, "out"), Path.Combine(this.root, "scripts"), true)).Wait(TimeSpan.FromMinutes(1)));
             return File.ReadAllText(Path.Combine(this.root, "out", file));
         }
 
@@ -146,6 +149,78 @@ namespace Tests
             string target = this.Database("Migrated", Tables).TrimEnd(';');
 
             Assert.Contains("-Comparing Sales ...", this.Compare(source, target, false));
+        }
+
+        [Fact]
+        public void DuplicatesInTheScriptsAreAllReportedWhileObjectsAreClassified()
+        {
+            // Encrypted objects are classified without waiting for the scripts, so the task that
+            // reads them writes the result file at the same time.
+            string[] procedures = Enumerable.Range(0, 400).Select(i => "CREATE PROCEDURE dbo.P" + i + " WITH ENCRYPTION AS SELECT " + i).ToArray();
+            string source = this.Database("Production", procedures);
+            string target = this.Database("Migrated", procedures);
+            Directory.CreateDirectory(Path.Combine(this.root, "scripts"));
+            File.WriteAllText(Path.Combine(this.root, "scripts", "Sales.sql"), string.Concat(Enumerable.Repeat("ALTER PROCEDURE [dbo].[Dup] AS SELECT 1\nGO\n", 20000)));
+
+            string result = this.Compare(source, target, false);
+
+            Assert.Equal(19999, Regex.Matches(result, Regex.Escape("Duplicated definition detected: [dbo].[Dup]")).Count);
+            Assert.Equal(400, Regex.Matches(result, "Encrypted").Count);
+        }
+
+        [Fact]
+        public void AnObjectOutsideDboIsReadFromAServerWhoseBuildNumberHolds2000()
+        {
+            // The stand-in answers @@VERSION as SQL Server 2019 RTM, build 15.0.2000.5.
+            string source = this.Database("Production", Tables, "CREATE PROCEDURE Reports.Monthly AS SELECT 1");
+            string target = this.Database("Migrated", Tables, "CREATE PROCEDURE Reports.Monthly AS SELECT 1");
+
+            AssertResult(this.Compare(source, target, false), "Reports.Monthly", "Ok");
+        }
+
+        [Fact]
+        public void AThreadThatCannotConnectReportsTheErrorAndTheRunGoesOn()
+        {
+            string source = this.Database("Production", Tables, "CREATE PROCEDURE dbo.Report AS SELECT 1");
+            string target = this.Database("Migrated", Tables, "CREATE PROCEDURE dbo.Report AS SELECT 1");
+            TextWriter console = Console.Out;
+            // The target's database goes once the run has connected to it, before its threads do.
+            Console.SetOut(new ConsoleThatDeletes("Retrieving", Path.Combine(this.root, "Migrated", "Sales.sql")));
+            string result;
+            try
+            {
+                result = this.Compare(source, target, true);
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+
+            AssertResult(result, "dbo.Report", "Changed");
+            Assert.Contains("Warning   Cannot open database \"Sales\" requested by the login.", result);
+            Assert.Contains("Error: Cannot open database \"Sales\"", File.ReadAllText(Path.Combine(this.root, "out", "SpCompare.Sales.Target.txt")));
+        }
+
+        /// <summary>
+        /// A console that deletes a file when a line holding the given text is written.
+        /// </summary>
+        private class ConsoleThatDeletes : StringWriter
+        {
+            private readonly string text;
+            private readonly string file;
+
+            public ConsoleThatDeletes(string text, string file)
+            {
+                this.text = text;
+                this.file = file;
+            }
+
+            public override void WriteLine(string value)
+            {
+                if (value.Contains(this.text))
+                    File.Delete(this.file);
+                base.WriteLine(value);
+            }
         }
     }
 

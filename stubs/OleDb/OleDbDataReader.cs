@@ -20,7 +20,8 @@ namespace System.Data.OleDb
 
         public string GetString(int ordinal)
         {
-            return this.rows[this.current][ordinal];
+            // A NULL cannot be read as a string.
+            return this.rows[this.current][ordinal] ?? throw new InvalidCastException("Specified cast is not valid.");
         }
 
         public void Dispose()

@@ -24,7 +24,7 @@ namespace System.Data.OleDb
         private static readonly Regex Definition = new Regex(@"\A(\s|--[^\n]*|/\*.*?\*/)*CREATE\s+(?<kind>TABLE|VIEW|PROCEDURE|PROC|FUNCTION|TRIGGER)\s+((\[(?<schema>[^\]]+)\]|(?<schema>\w+))\s*\.\s*)?(\[(?<name>[^\]]+)\]|(?<name>\w+))", Options);
         private static readonly Regex HeaderEnd = new Regex(@"\bAS\b", Options);
         private static readonly Regex BracketedName = new Regex(@"^\s*\[(?<schema>([^\]]|\]\])*)\]\.\[(?<name>([^\]]|\]\])*)\]\s*$", Options);
-        private static readonly Regex SysObjects = new Regex(@"^\s*SELECT\s+type\s*,.*\bFROM\s+sysobjects\s+WHERE\s+type\s+in\s*\((?<types>[^)]*)\)", Options);
+        private static readonly Regex SysObjects = new Regex(@"^\s*SELECT\s+type\s*,\s*(?<schema>[^,]+?)\s*,.*\bFROM\s+sysobjects\s+WHERE\s+type\s+in\s*\((?<types>[^)]*)\)", Options);
         private static readonly Regex CommentOrString = new Regex(@"--[^\n]*|/\*.*?\*/|'[^']*'", Options);
         private static readonly Regex ReferencedName = new Regex(@"\b(FROM|JOIN|INTO|UPDATE)\s+(?<name>[#@]?(\[[^\]]+\]|\w+)(\s*\.\s*(\[[^\]]+\]|\w+))?)", Options);
 
@@ -85,13 +85,15 @@ namespace System.Data.OleDb
             else if (Regex.IsMatch(text, @"^\s*SELECT\s+@@SERVERNAME\s*$", Options))
                 rows.Add(new[] { this.serverName });
             else if (Regex.IsMatch(text, @"^\s*SELECT\s+@@VERSION\s*$", Options))
-                rows.Add(new[] { "SQL Server stand-in of SpComparer (stubs/OleDb): each database is a script in a folder" });
+                rows.Add(new[] { "Microsoft SQL Server 2019 (RTM) - 15.0.2000.5 (X64), stand-in of SpComparer (stubs/OleDb): each database is a script in a folder" });
             else if ((m = SysObjects.Match(text)).Success)
             {
                 HashSet<string> types = new HashSet<string>(Regex.Matches(m.Groups["types"].Value, "'([^']*)'").Cast<Match>().Select(t => t.Groups[1].Value));
+                // user_name(uid) takes the schema's id for a user's: only dbo has the same id in both.
+                bool userName = m.Groups["schema"].Value.StartsWith("user_name", StringComparison.OrdinalIgnoreCase);
                 rows.AddRange(this.objects.Where(o => types.Contains(o.Type))
                     .OrderBy(o => o.Name, StringComparer.OrdinalIgnoreCase).ThenBy(o => o.Schema, StringComparer.OrdinalIgnoreCase).ThenBy(o => o.Type)
-                    .Select(o => new[] { o.Type, o.Schema, o.Name }));
+                    .Select(o => new[] { o.Type, userName && o.Schema != "dbo" ? null : o.Schema, o.Name }));
             }
             else if (Regex.IsMatch(text, @"^\s*SET\s+SHOWPLAN_XML\s+ON\s*$", Options))
                 connection.ShowPlan = true;

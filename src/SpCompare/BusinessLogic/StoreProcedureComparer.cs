@@ -55,7 +55,10 @@ namespace SpCompare.BusinessLogic
                     switch (this.Type)
                     {
                         case "P ": return "PROCEDURE";
-                        case "FN": return "FUNCTION";
+                        case "FN":
+                        case "IF":
+                        case "TF": return "FUNCTION";
+                        case "V ": return "VIEW";
                         case "TR": return "TRIGGER";
                     }
                     return "/*" + this.Type + "*/";
@@ -82,11 +85,13 @@ namespace SpCompare.BusinessLogic
         private readonly ConcurrentDictionary<string, OleDbConnection> dbConnsObjDef = new ConcurrentDictionary<string, OleDbConnection>();
         private readonly ConcurrentDictionary<string, OleDbConnection> dbConsChkPlan = new ConcurrentDictionary<string, OleDbConnection>();
         private readonly int CommandTimeout = 600; // segundos
+        private readonly object logLock = new object();
 
         /// <summary>
         /// Pipeline: worker threads fetch the source and target definitions (and optionally the
         /// plan) and push each object to dbObjectsReady. This thread classifies the results one at
-        /// a time, so the counters and writers are used from a single thread only.
+        /// a time, so the counters and writers are used from a single thread only, but for the
+        /// result writer, which the task that reads the scripts shares under logLock.
         /// </summary>
         public async Task CompareAsync(string sourceConn, string targetConn, bool checkPlan, string outputPath, string definitionPath, bool generateFlagText)
         {
@@ -102,6 +107,7 @@ namespace SpCompare.BusinessLogic
                 dbName = sourceDb + "." + targetDb;
 
             StreamWriter resultLogWriter = null;
+            StreamWriter sourceLogWriter = null, targetLogWriter = null, originalLogWriter = null;
             try
             {
                 // Create Directory
@@ -158,10 +164,10 @@ namespace SpCompare.BusinessLogic
                 if (!outputFolder.Exists)
                     outputFolder.Create();
                 FileStream aFile = new FileStream(Path.Combine(outputPath, "SpCompare." + sourceDb + ".Source.txt"), FileMode.Create);
-                StreamWriter sourceLogWriter = new StreamWriter(aFile, FileEncoding, 65536);
+                sourceLogWriter = new StreamWriter(aFile, FileEncoding, 65536);
                 aFile = new FileStream(Path.Combine(outputPath, "SpCompare." + targetDb + ".Target.txt"), FileMode.Create);
-                StreamWriter targetLogWriter = new StreamWriter(aFile, FileEncoding, 65536);
-                StreamWriter originalLogWriter = originalLogWriter = new StreamWriter(new FileStream(Path.Combine(outputPath, "SpCompare." + sourceDb + ".Original.txt"), FileMode.Create), FileEncoding);
+                targetLogWriter = new StreamWriter(aFile, FileEncoding, 65536);
+                originalLogWriter = new StreamWriter(new FileStream(Path.Combine(outputPath, "SpCompare." + sourceDb + ".Original.txt"), FileMode.Create), FileEncoding);
 
                 // Loading the scripts overlaps the fetching. Each origDefTask.Result below blocks
                 // until the load is finished.
@@ -395,10 +401,9 @@ namespace SpCompare.BusinessLogic
                             {
                                 ILogConsole.ForegroundColor = ConsoleColor.Green;
                                 this.WriteLog(resultLogWriter, "Ok".PadRight(21) + "\t");
-                                planWarnings += this.HasPlanWarnigs(checkPlan, databaseObject2, resultLogWriter);
-                                // This test uses the running total, so after the first warning
-                                // every later Ok line turns yellow.
-                                if (planWarnings > 0)
+                                int planWarning = this.HasPlanWarnigs(checkPlan, databaseObject2, resultLogWriter);
+                                planWarnings += planWarning;
+                                if (planWarning > 0)
                                 {
                                     ILogConsole.ForegroundColor = ConsoleColor.Yellow;
                                 }
@@ -423,6 +428,14 @@ namespace SpCompare.BusinessLogic
                 // Wait for threads join
                 for (int id = 0; id < threadCount; id++)
                     threads[id].Join();
+                // The task that reads the scripts writes to the result file too.
+                origDefTask.Wait();
+                foreach (OleDbConnection cn in this.dbConnsObjDef.Values)
+                    cn.Dispose();
+                foreach (OleDbConnection cn in this.dbConsChkPlan.Values)
+                    cn.Dispose();
+                this.dbConnsObjDef.Clear();
+                this.dbConsChkPlan.Clear();
 
                 this.WriteLogLine(resultLogWriter);
                 this.WriteLogLine(resultLogWriter);
@@ -488,6 +501,10 @@ namespace SpCompare.BusinessLogic
             }
             finally
             {
+                // Already closed unless the run stopped on an exception.
+                sourceLogWriter?.Close();
+                targetLogWriter?.Close();
+                originalLogWriter?.Close();
                 if (resultLogWriter != null)
                 {
                     this.WriteLogLine(resultLogWriter, stopwatch.Elapsed.ToString());
@@ -810,16 +827,24 @@ alter\s+((proc(edure)?)|(func(tion)?)|(trigger)|(view))
 
         private void WriteLog(StreamWriter logWriter, string text)
         {
-            ILogConsole.Write(text);
-            if (logWriter != null)
-                logWriter.Write(text);
+            // ReadDefinitionAndGenerateIndexes reports duplicates from its task while the main
+            // loop writes, so both take this lock.
+            lock (this.logLock)
+            {
+                ILogConsole.Write(text);
+                if (logWriter != null)
+                    logWriter.Write(text);
+            }
         }
 
         private void WriteLogLine(StreamWriter logWriter, string text = "")
         {
-            ILogConsole.WriteLine(text);
-            if (logWriter != null)
-                logWriter.WriteLine(text);
+            lock (this.logLock)
+            {
+                ILogConsole.WriteLine(text);
+                if (logWriter != null)
+                    logWriter.WriteLine(text);
+            }
         }
 
         /// <summary>
@@ -842,13 +867,15 @@ alter\s+((proc(edure)?)|(func(tion)?)|(trigger)|(view))
                 using (OleDbCommand cm = new OleDbCommand("SELECT @@VERSION", cn) { CommandTimeout = this.CommandTimeout })
                 {
                     string result = cm.ExecuteScalar().ToString();
-                    if (result.Contains("6.5"))
+                    // The version that follows "SQL Server", so that a build number such as
+                    // 15.0.2000.5 or 11.0.7001.0 does not count.
+                    if (Regex.IsMatch(result, @"SQL Server\s+6\.5"))
                         return 65;
-                    if (result.Contains("7.00"))
+                    if (Regex.IsMatch(result, @"SQL Server\s+7\.00"))
                         return 70;
-                    if (result.Contains("2000"))
+                    if (Regex.IsMatch(result, @"SQL Server\s+2000"))
                         return 80;
-                    if (result.Contains("2005"))
+                    if (Regex.IsMatch(result, @"SQL Server\s+2005"))
                         return 90;
                     return 100;
                 }
@@ -900,12 +927,24 @@ alter\s+((proc(edure)?)|(func(tion)?)|(trigger)|(view))
 
             StringBuilder sb = new StringBuilder();
 
-            // One connection is cached per thread and connection string, and it stays open for the
-            // life of this instance. Only the owning thread uses it.
+            // One connection is cached per thread and connection string, and it stays open until the
+            // threads of the comparison end. Only the owning thread uses it.
             if (!this.dbConnsObjDef.TryGetValue(threadId + connString, out OleDbConnection cn))
             {
                 cn = new OleDbConnection(connString);
-                cn.Open();
+                try
+                {
+                    cn.Open();
+                }
+                catch (OleDbException e)
+                {
+                    // Stored as the errors of sp_helptext are below; the next object connects again.
+                    if (isSource)
+                        databaseObject.SourceDefinition = databaseObject.SourceDefinitionClean = "Error: " + e.Message + Environment.NewLine;
+                    else
+                        databaseObject.TargetDefinition = databaseObject.TargetDefinitionClean = "Error: " + e.Message + Environment.NewLine;
+                    return;
+                }
                 _ = this.dbConnsObjDef.TryAdd(threadId + connString, cn);
             }
 
@@ -980,10 +1019,20 @@ alter\s+((proc(edure)?)|(func(tion)?)|(trigger)|(view))
             if (!this.dbConsChkPlan.TryGetValue(threadId + connString, out OleDbConnection cn))
             {
                 cn = new OleDbConnection(connString);
-                cn.Open();
-                using (OleDbCommand cm = new OleDbCommand("SET SHOWPLAN_XML ON", cn) { CommandTimeout = this.CommandTimeout })
+                try
                 {
-                    _ = cm.ExecuteNonQuery();
+                    cn.Open();
+                    using (OleDbCommand cm = new OleDbCommand("SET SHOWPLAN_XML ON", cn) { CommandTimeout = this.CommandTimeout })
+                    {
+                        _ = cm.ExecuteNonQuery();
+                    }
+                }
+                catch (OleDbException e)
+                {
+                    // The plan is not checked; the next object connects again.
+                    cn.Dispose();
+                    databaseObject.PlanWarning = "Warning   " + e.Message;
+                    return;
                 }
                 _ = this.dbConsChkPlan.TryAdd(threadId + connString, cn);
             }

@@ -233,7 +233,8 @@ namespace SqlScripter.BusinessLogic
         }
 
         /// <summary>
-        /// Builds the reader for a folder once and caches it. The first lookup takes no lock.
+        /// Builds the reader for a folder once and caches it. The first lookup takes no lock; the
+        /// cache is concurrent, so it may run while another thread publishes or unloads a folder.
         /// Building is serialized per folder by a lock object created under folderReadersLocks. A
         /// missing folder returns null and is not cached. The context is a snapshot: files written
         /// later stay unseen until UnloadFolderReader.
@@ -351,7 +352,7 @@ namespace SqlScripter.BusinessLogic
         /// <summary>
         /// Rebuilds offsets from the "--SqlScripter----" marker lines written by
         /// AppendTextToSingleFile. An entry starts after its marker line and ends where the next
-        /// marker line starts; the last one runs to the end of the stream.
+        /// marker starts; the last one runs to the end of the stream.
         /// </summary>
         private static List<FileOffset> GenerateIndexFromFileStream(FileStream fs)
         {
@@ -375,7 +376,8 @@ namespace SqlScripter.BusinessLogic
                     {
                         if (currentFileOffset != null)
                         {
-                            currentFileOffset.Length = ofs - currentFileOffset.Offset;
+                            // The marker opens with "\r\nGO\r\n" (6 bytes), which is not the entry's.
+                            currentFileOffset.Length = Math.Max(0, ofs - 6 - currentFileOffset.Offset);
                             indexes.Add(currentFileOffset);
                         }
                         currentFileOffset = new FileOffset()
@@ -856,7 +858,7 @@ namespace SqlScripter.BusinessLogic
                 }
 
                 lock (folderReadersLocks)
-                    folderReaders.Remove(folder);
+                    folderReaders.TryRemove(folder, out _);
             }
         }
 
@@ -965,7 +967,7 @@ namespace SqlScripter.BusinessLogic
         /// The default comparer is case-sensitive, so one folder spelled two ways gets two cache
         /// entries and two open streams.
         /// </summary>
-        static readonly Dictionary<string, FolderReaderContext> folderReaders = new Dictionary<string, FolderReaderContext>();
+        static readonly ConcurrentDictionary<string, FolderReaderContext> folderReaders = new ConcurrentDictionary<string, FolderReaderContext>();
         static readonly Dictionary<string, object> folderReadersLocks = new Dictionary<string, object>();
     }
 }
