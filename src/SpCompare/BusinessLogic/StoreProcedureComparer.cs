@@ -929,29 +929,21 @@ alter\s+((proc(edure)?)|(func(tion)?)|(trigger)|(view))
 
             // One connection is cached per thread and connection string, and it stays open until the
             // threads of the comparison end. Only the owning thread uses it.
-            if (!this.dbConnsObjDef.TryGetValue(threadId + connString, out OleDbConnection cn))
-            {
+            bool cached = this.dbConnsObjDef.TryGetValue(threadId + connString, out OleDbConnection cn);
+            if (!cached)
                 cn = new OleDbConnection(connString);
-                try
-                {
-                    cn.Open();
-                }
-                catch (OleDbException e)
-                {
-                    // Stored as the errors of sp_helptext are below; the next object connects again.
-                    if (isSource)
-                        databaseObject.SourceDefinition = databaseObject.SourceDefinitionClean = "Error: " + e.Message + Environment.NewLine;
-                    else
-                        databaseObject.TargetDefinition = databaseObject.TargetDefinitionClean = "Error: " + e.Message + Environment.NewLine;
-                    return;
-                }
-                _ = this.dbConnsObjDef.TryAdd(threadId + connString, cn);
-            }
 
             using (OleDbCommand cm = new OleDbCommand("sp_helptext", cn) { CommandType = CommandType.StoredProcedure })
             {
                 try
                 {
+                    // A new connection is opened here, so that a failure is stored like the errors of
+                    // sp_helptext, and cached once open; after a failure the next object tries again.
+                    if (!cached)
+                    {
+                        cn.Open();
+                        _ = this.dbConnsObjDef.TryAdd(threadId + connString, cn);
+                    }
                     // Brackets in the names are doubled so that unusual names pass to sp_helptext
                     // as a single quoted identifier.
                     _ = cm.Parameters.AddWithValue("@objname", $"[{schema.Replace("]", "]]").Replace("[", "[[")}].[{name.Replace("]", "]]").Replace("[", "[[")}]");
