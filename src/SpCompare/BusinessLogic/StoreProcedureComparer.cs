@@ -12,7 +12,7 @@ using System.Text.RegularExpressions;
 using System.Data.OleDb;
 using SqlScripter.BusinessLogic;
 
-using ILogConsole = LogConsole.FastConsole;
+using LogConsole;
 
 namespace SpCompare.BusinessLogic
 {
@@ -246,9 +246,9 @@ namespace SpCompare.BusinessLogic
                         // definition as an empty string.
                         if (databaseObject2.SourceDefinition == "") // encrypted
                         {
-                            ILogConsole.ForegroundColor = ConsoleColor.Yellow;
+                            FastConsole.ForegroundColor = ConsoleColor.Yellow;
                             this.WriteLog(resultLogWriter, "Encrypted");
-                            ILogConsole.ForegroundColor = ConsoleColor.Gray;
+                            FastConsole.ForegroundColor = ConsoleColor.Gray;
 
                             this.WriteLog(sourceLogWriter, databaseObject2, "Encrypted");
 
@@ -269,9 +269,9 @@ namespace SpCompare.BusinessLogic
                             {
                                 if (this.DroppedFromTarget(definitionPath, databaseObject2.SchemaName, databaseObject2.ObjectName))
                                 {
-                                    ILogConsole.ForegroundColor = ConsoleColor.Yellow;
+                                    FastConsole.ForegroundColor = ConsoleColor.Yellow;
                                     this.WriteLog(resultLogWriter, "Dropped from Target".PadRight(21) + "\t");
-                                    ILogConsole.ForegroundColor = ConsoleColor.Gray;
+                                    FastConsole.ForegroundColor = ConsoleColor.Gray;
                                     this.WriteLog(sourceLogWriter, databaseObject2, databaseObject2.SourceDefinition);
                                     this.WriteLog(targetLogWriter, databaseObject2, "Dropped from Target");
                                     chgByMigrations++;
@@ -279,9 +279,9 @@ namespace SpCompare.BusinessLogic
                                 }
                                 else
                                 {
-                                    ILogConsole.ForegroundColor = ConsoleColor.Red;
+                                    FastConsole.ForegroundColor = ConsoleColor.Red;
                                     this.WriteLog(resultLogWriter, "Missing in Target".PadRight(21) + "\t");
-                                    ILogConsole.ForegroundColor = ConsoleColor.Gray;
+                                    FastConsole.ForegroundColor = ConsoleColor.Gray;
                                     this.WriteLog(sourceLogWriter, databaseObject2, databaseObject2.SourceDefinition);
                                     this.WriteLog(targetLogWriter, databaseObject2, "NOT FOUND");
                                     numNfs++;
@@ -290,7 +290,7 @@ namespace SpCompare.BusinessLogic
                             }
                             else if (this.HasChangedFromDefinition(databaseObject2, databaseObject2.SourceDefinitionClean, origDefTask.Result, out string comparison, out string originalSp))
                             {
-                                ILogConsole.ForegroundColor = ConsoleColor.Red;
+                                FastConsole.ForegroundColor = ConsoleColor.Red;
                                 if (comparison == StoreProcedureComparer.notFoundInOriginal)
                                 {
                                     this.WriteLog(resultLogWriter, "New In Source".PadRight(21) + "\t");
@@ -310,9 +310,9 @@ namespace SpCompare.BusinessLogic
                             }
                             else if (this.DroppedFromTarget(definitionPath, databaseObject2.SchemaName, databaseObject2.ObjectName))
                             {
-                                ILogConsole.ForegroundColor = ConsoleColor.Yellow;
+                                FastConsole.ForegroundColor = ConsoleColor.Yellow;
                                 this.WriteLog(resultLogWriter, "Dropped from Target".PadRight(21) + "\t");
-                                ILogConsole.ForegroundColor = ConsoleColor.Gray;
+                                FastConsole.ForegroundColor = ConsoleColor.Gray;
                                 this.WriteLog(sourceLogWriter, databaseObject2, databaseObject2.SourceDefinition);
                                 this.WriteLog(targetLogWriter, databaseObject2, "Dropped from Target");
                                 chgByMigrations++;
@@ -320,22 +320,22 @@ namespace SpCompare.BusinessLogic
                             }
                             else
                             {
-                                ILogConsole.ForegroundColor = ConsoleColor.Red;
+                                FastConsole.ForegroundColor = ConsoleColor.Red;
                                 this.WriteLog(resultLogWriter, "Missing in Target".PadRight(21) + "\t");
-                                ILogConsole.ForegroundColor = ConsoleColor.Gray;
+                                FastConsole.ForegroundColor = ConsoleColor.Gray;
                                 this.WriteLog(sourceLogWriter, databaseObject2, databaseObject2.SourceDefinition);
                                 this.WriteLog(targetLogWriter, databaseObject2, "NOT FOUND");
                                 numNfs++;
                                 flagText.Add(new Result(databaseObject2.Name, "Falta en Destino"));
                             }
 
-                            ILogConsole.ForegroundColor = ConsoleColor.Gray;
+                            FastConsole.ForegroundColor = ConsoleColor.Gray;
                         }
                         else if (databaseObject2.TargetDefinition.Contains("TEMPORARY OBJECT, DELETE AFTER ALL OBJECTS ARE CREATED"))
                         {
-                            ILogConsole.ForegroundColor = ConsoleColor.Red;
+                            FastConsole.ForegroundColor = ConsoleColor.Red;
                             this.WriteLog(resultLogWriter, "Not Created in Target".PadRight(21) + "\t");
-                            ILogConsole.ForegroundColor = ConsoleColor.Gray;
+                            FastConsole.ForegroundColor = ConsoleColor.Gray;
                             this.WriteLog(sourceLogWriter, databaseObject2, databaseObject2.SourceDefinition);
                             this.WriteLog(targetLogWriter, databaseObject2, databaseObject2.TargetDefinition);
                             numNCs++;
@@ -352,7 +352,7 @@ namespace SpCompare.BusinessLogic
                                 // the object is reported simply as "Changed".
                                 if (origDefTask.Result == null)
                                 {
-                                    ILogConsole.ForegroundColor = ConsoleColor.Yellow;
+                                    FastConsole.ForegroundColor = ConsoleColor.Yellow;
                                     this.WriteLog(resultLogWriter, "Changed".PadRight(21) + "\t");
                                     this.WriteLog(sourceLogWriter, databaseObject2, databaseObject2.SourceDefinition);
                                     this.WriteLog(targetLogWriter, databaseObject2, databaseObject2.TargetDefinition);
@@ -363,7 +363,7 @@ namespace SpCompare.BusinessLogic
                                 }
                                 else if (this.HasChangedFromDefinition(databaseObject2, databaseObject2.SourceDefinitionClean, origDefTask.Result, out string comparison2, out string originalSp))
                                 {
-                                    ILogConsole.ForegroundColor = ConsoleColor.Red;
+                                    FastConsole.ForegroundColor = ConsoleColor.Red;
 
                                     if (comparison2 == StoreProcedureComparer.notFoundInOriginal)
                                     {
@@ -385,7 +385,7 @@ namespace SpCompare.BusinessLogic
                                 }
                                 else
                                 {
-                                    ILogConsole.ForegroundColor = ConsoleColor.Yellow;
+                                    FastConsole.ForegroundColor = ConsoleColor.Yellow;
                                     this.WriteLog(resultLogWriter, "Changed by Migration".PadRight(21) + "\t");
                                     flagText.Add(new Result(databaseObject2.Name, "Modificado por la migración"));
                                     this.WriteLog(sourceLogWriter, databaseObject2, databaseObject2.SourceDefinition);
@@ -395,17 +395,17 @@ namespace SpCompare.BusinessLogic
                                     this.WriteLogBlock(resultLogWriter, comparison);
                                     chgByMigrations++;
                                 }
-                                ILogConsole.ForegroundColor = ConsoleColor.Gray;
+                                FastConsole.ForegroundColor = ConsoleColor.Gray;
                             }
                             else
                             {
-                                ILogConsole.ForegroundColor = ConsoleColor.Green;
+                                FastConsole.ForegroundColor = ConsoleColor.Green;
                                 this.WriteLog(resultLogWriter, "Ok".PadRight(21) + "\t");
                                 int planWarning = this.HasPlanWarnigs(checkPlan, databaseObject2, resultLogWriter);
                                 planWarnings += planWarning;
                                 if (planWarning > 0)
                                 {
-                                    ILogConsole.ForegroundColor = ConsoleColor.Yellow;
+                                    FastConsole.ForegroundColor = ConsoleColor.Yellow;
                                 }
                                 this.WriteLog(sourceLogWriter, databaseObject2, databaseObject2.SourceDefinition);
                                 this.WriteLog(targetLogWriter, databaseObject2, databaseObject2.TargetDefinition);
@@ -831,7 +831,7 @@ alter\s+((proc(edure)?)|(func(tion)?)|(trigger)|(view))
             // loop writes, so both take this lock.
             lock (this.logLock)
             {
-                ILogConsole.Write(text);
+                FastConsole.Write(text);
                 if (logWriter != null)
                     logWriter.Write(text);
             }
@@ -841,7 +841,7 @@ alter\s+((proc(edure)?)|(func(tion)?)|(trigger)|(view))
         {
             lock (this.logLock)
             {
-                ILogConsole.WriteLine(text);
+                FastConsole.WriteLine(text);
                 if (logWriter != null)
                     logWriter.WriteLine(text);
             }
