@@ -83,7 +83,7 @@ namespace SpCompare.BusinessLogic
         // ------------------------------------------------------------------------------------
 
         private readonly ConcurrentDictionary<string, OleDbConnection> dbConnsObjDef = new ConcurrentDictionary<string, OleDbConnection>();
-        private readonly ConcurrentDictionary<string, OleDbConnection> dbConsChkPlan = new ConcurrentDictionary<string, OleDbConnection>();
+        private readonly ConcurrentDictionary<string, OleDbConnection> dbConnsChkPlan = new ConcurrentDictionary<string, OleDbConnection>();
         private readonly int CommandTimeout = 600; // segundos
         private readonly object logLock = new object();
 
@@ -199,16 +199,16 @@ namespace SpCompare.BusinessLogic
                             string threadId = (string)data;
                             while (true)
                             {
-                                DatabaseObject databaseObject;
-                                if (!dbObjectsToGetDefinition.TryDequeue(out databaseObject))
+                                DatabaseObject pendingObject;
+                                if (!dbObjectsToGetDefinition.TryDequeue(out pendingObject))
                                     break;
 
-                                this.GetObjectDefinition(threadId, sourceConn, databaseObject, true);
-                                this.GetObjectDefinition(threadId, targetConn, databaseObject, false);
+                                this.GetObjectDefinition(threadId, sourceConn, pendingObject, true);
+                                this.GetObjectDefinition(threadId, targetConn, pendingObject, false);
                                 if (checkPlan)
-                                    this.CheckPlan(threadId, targetConn, databaseObject);
+                                    this.CheckPlan(threadId, targetConn, pendingObject);
 
-                                dbObjectsReady.Enqueue(databaseObject);
+                                dbObjectsReady.Enqueue(pendingObject);
                             }
                         });
                     threads[id] = aThread;
@@ -217,10 +217,10 @@ namespace SpCompare.BusinessLogic
                     aThread.Start(id.ToString().PadLeft(3));
                 }
 
-                DatabaseObject databaseObject2;
+                DatabaseObject databaseObject;
                 while (true)
                 {
-                    if (dbObjectsReady.TryDequeue(out databaseObject2))
+                    if (dbObjectsReady.TryDequeue(out databaseObject))
                     {
                         countToDo--;
 
@@ -228,124 +228,124 @@ namespace SpCompare.BusinessLogic
                         // Diagram-support procedures and the sp_MSins_/sp_MSdel_/sp_MSupd_
                         // procedures are skipped. countToDo has already been decremented, so the
                         // loop still ends.
-                        if (databaseObject2.Type == "P " && databaseObject2.SchemaName == "dbo" && databaseObject2.ObjectName.StartsWith("dt_")) continue;
-                        if (databaseObject2.Type == "P " && databaseObject2.SchemaName == "dbo" && databaseObject2.ObjectName == ("sp_creatediagram")) continue;
-                        if (databaseObject2.Type == "P " && databaseObject2.SchemaName == "dbo" && databaseObject2.ObjectName == ("sp_helpdiagramdefinition")) continue;
-                        if (databaseObject2.Type == "P " && databaseObject2.SchemaName == "dbo" && databaseObject2.ObjectName == ("sp_helpdiagrams")) continue;
-                        if (databaseObject2.Type == "P " && databaseObject2.SchemaName == "dbo" && databaseObject2.ObjectName == ("sp_renamediagram")) continue;
-                        if (databaseObject2.Type == "P " && databaseObject2.SchemaName == "dbo" && databaseObject2.ObjectName == ("sp_upgraddiagrams")) continue;
-                        if (databaseObject2.Type == "P " && databaseObject2.SchemaName == "dbo" && databaseObject2.ObjectName == ("sp_dropdiagram")) continue;
-                        if (databaseObject2.Type == "P " && databaseObject2.SchemaName == "dbo" && databaseObject2.ObjectName == ("sp_alterdiagram")) continue;
-                        if (databaseObject2.Type == "P " && databaseObject2.SchemaName == "dbo" && databaseObject2.ObjectName.StartsWith("sp_MSins_")) continue;
-                        if (databaseObject2.Type == "P " && databaseObject2.SchemaName == "dbo" && databaseObject2.ObjectName.StartsWith("sp_MSdel_")) continue;
-                        if (databaseObject2.Type == "P " && databaseObject2.SchemaName == "dbo" && databaseObject2.ObjectName.StartsWith("sp_MSupd_")) continue;
+                        if (databaseObject.Type == "P " && databaseObject.SchemaName == "dbo" && databaseObject.ObjectName.StartsWith("dt_")) continue;
+                        if (databaseObject.Type == "P " && databaseObject.SchemaName == "dbo" && databaseObject.ObjectName == ("sp_creatediagram")) continue;
+                        if (databaseObject.Type == "P " && databaseObject.SchemaName == "dbo" && databaseObject.ObjectName == ("sp_helpdiagramdefinition")) continue;
+                        if (databaseObject.Type == "P " && databaseObject.SchemaName == "dbo" && databaseObject.ObjectName == ("sp_helpdiagrams")) continue;
+                        if (databaseObject.Type == "P " && databaseObject.SchemaName == "dbo" && databaseObject.ObjectName == ("sp_renamediagram")) continue;
+                        if (databaseObject.Type == "P " && databaseObject.SchemaName == "dbo" && databaseObject.ObjectName == ("sp_upgraddiagrams")) continue;
+                        if (databaseObject.Type == "P " && databaseObject.SchemaName == "dbo" && databaseObject.ObjectName == ("sp_dropdiagram")) continue;
+                        if (databaseObject.Type == "P " && databaseObject.SchemaName == "dbo" && databaseObject.ObjectName == ("sp_alterdiagram")) continue;
+                        if (databaseObject.Type == "P " && databaseObject.SchemaName == "dbo" && databaseObject.ObjectName.StartsWith("sp_MSins_")) continue;
+                        if (databaseObject.Type == "P " && databaseObject.SchemaName == "dbo" && databaseObject.ObjectName.StartsWith("sp_MSdel_")) continue;
+                        if (databaseObject.Type == "P " && databaseObject.SchemaName == "dbo" && databaseObject.ObjectName.StartsWith("sp_MSupd_")) continue;
                         #endregion
 
-                        this.WriteLog(resultLogWriter, " " + (databaseObject2.Name + (databaseObject2.Type == "P " ? "" : " (" + databaseObject2.Type + ")")).PadRight(80) + "\t");
+                        this.WriteLog(resultLogWriter, " " + (databaseObject.Name + (databaseObject.Type == "P " ? "" : " (" + databaseObject.Type + ")")).PadRight(80) + "\t");
                         // sp_helptext returns no rows for an encrypted object, which leaves the
                         // definition as an empty string.
-                        if (databaseObject2.SourceDefinition == "") // encrypted
+                        if (databaseObject.SourceDefinition == "") // encrypted
                         {
                             FastConsole.ForegroundColor = ConsoleColor.Yellow;
                             this.WriteLog(resultLogWriter, "Encrypted");
                             FastConsole.ForegroundColor = ConsoleColor.Gray;
 
-                            this.WriteLog(sourceLogWriter, databaseObject2, "Encrypted");
+                            this.WriteLog(sourceLogWriter, databaseObject, "Encrypted");
 
-                            if (databaseObject2.TargetDefinition == "") // too encrypted ...
-                                this.WriteLog(targetLogWriter, databaseObject2, "Encrypted");
+                            if (databaseObject.TargetDefinition == "") // too encrypted ...
+                                this.WriteLog(targetLogWriter, databaseObject, "Encrypted");
                             else
                             {
-                                this.WriteLog(targetLogWriter, databaseObject2, databaseObject2.TargetDefinition);
-                                planWarnings += this.HasPlanWarnigs(checkPlan, databaseObject2, resultLogWriter);
+                                this.WriteLog(targetLogWriter, databaseObject, databaseObject.TargetDefinition);
+                                planWarnings += this.HasPlanWarnings(checkPlan, databaseObject, resultLogWriter);
                             }
                         }
-                        else if (databaseObject2.TargetDefinition.Contains("does not exist") ||
-                            databaseObject2.TargetDefinition.Contains("There is no text for object"))
+                        else if (databaseObject.TargetDefinition.Contains("does not exist") ||
+                            databaseObject.TargetDefinition.Contains("There is no text for object"))
                         {
                             // Without release scripts, a missing object can only be classed as
                             // dropped or as missing.
                             if (origDefTask.Result == null)
                             {
-                                if (this.DroppedFromTarget(definitionPath, databaseObject2.SchemaName, databaseObject2.ObjectName))
+                                if (this.DroppedFromTarget(definitionPath, databaseObject.SchemaName, databaseObject.ObjectName))
                                 {
                                     FastConsole.ForegroundColor = ConsoleColor.Yellow;
                                     this.WriteLog(resultLogWriter, "Dropped from Target".PadRight(21) + "\t");
                                     FastConsole.ForegroundColor = ConsoleColor.Gray;
-                                    this.WriteLog(sourceLogWriter, databaseObject2, databaseObject2.SourceDefinition);
-                                    this.WriteLog(targetLogWriter, databaseObject2, "Dropped from Target");
+                                    this.WriteLog(sourceLogWriter, databaseObject, databaseObject.SourceDefinition);
+                                    this.WriteLog(targetLogWriter, databaseObject, "Dropped from Target");
                                     chgByMigrations++;
-                                    flagText.Add(new Result(databaseObject2.Name, "Eliminado del Destino"));
+                                    flagText.Add(new Result(databaseObject.Name, "Eliminado del Destino"));
                                 }
                                 else
                                 {
                                     FastConsole.ForegroundColor = ConsoleColor.Red;
                                     this.WriteLog(resultLogWriter, "Missing in Target".PadRight(21) + "\t");
                                     FastConsole.ForegroundColor = ConsoleColor.Gray;
-                                    this.WriteLog(sourceLogWriter, databaseObject2, databaseObject2.SourceDefinition);
-                                    this.WriteLog(targetLogWriter, databaseObject2, "NOT FOUND");
+                                    this.WriteLog(sourceLogWriter, databaseObject, databaseObject.SourceDefinition);
+                                    this.WriteLog(targetLogWriter, databaseObject, "NOT FOUND");
                                     numNfs++;
-                                    flagText.Add(new Result(databaseObject2.Name, "Falta en Destino"));
+                                    flagText.Add(new Result(databaseObject.Name, "Falta en Destino"));
                                 }
                             }
-                            else if (this.HasChangedFromDefinition(databaseObject2, databaseObject2.SourceDefinitionClean, origDefTask.Result, out string comparison, out string originalSp))
+                            else if (this.HasChangedFromDefinition(databaseObject, databaseObject.SourceDefinitionClean, origDefTask.Result, out string comparison, out string originalSp))
                             {
                                 FastConsole.ForegroundColor = ConsoleColor.Red;
                                 if (comparison == StoreProcedureComparer.notFoundInOriginal)
                                 {
                                     this.WriteLog(resultLogWriter, "New In Source".PadRight(21) + "\t");
-                                    flagText.Add(new Result(databaseObject2.Name, "Nuevo en producción"));
+                                    flagText.Add(new Result(databaseObject.Name, "Nuevo en producción"));
                                     numNews++;
                                 }
                                 else
                                 {
                                     this.WriteLog(resultLogWriter, "Changed In Source".PadRight(21) + "\t");
-                                    flagText.Add(new Result(databaseObject2.Name, "Modificado en producción"));
+                                    flagText.Add(new Result(databaseObject.Name, "Modificado en producción"));
                                     numOms++;
                                 }
-                                this.WriteLog(sourceLogWriter, databaseObject2, databaseObject2.SourceDefinition);
-                                this.WriteLog(targetLogWriter, databaseObject2, "NOT FOUND");
-                                this.WriteLog(originalLogWriter, databaseObject2, originalSp);
+                                this.WriteLog(sourceLogWriter, databaseObject, databaseObject.SourceDefinition);
+                                this.WriteLog(targetLogWriter, databaseObject, "NOT FOUND");
+                                this.WriteLog(originalLogWriter, databaseObject, originalSp);
                                 this.WriteLogBlock(resultLogWriter, "Script vs Source", comparison);
                             }
-                            else if (this.DroppedFromTarget(definitionPath, databaseObject2.SchemaName, databaseObject2.ObjectName))
+                            else if (this.DroppedFromTarget(definitionPath, databaseObject.SchemaName, databaseObject.ObjectName))
                             {
                                 FastConsole.ForegroundColor = ConsoleColor.Yellow;
                                 this.WriteLog(resultLogWriter, "Dropped from Target".PadRight(21) + "\t");
                                 FastConsole.ForegroundColor = ConsoleColor.Gray;
-                                this.WriteLog(sourceLogWriter, databaseObject2, databaseObject2.SourceDefinition);
-                                this.WriteLog(targetLogWriter, databaseObject2, "Dropped from Target");
+                                this.WriteLog(sourceLogWriter, databaseObject, databaseObject.SourceDefinition);
+                                this.WriteLog(targetLogWriter, databaseObject, "Dropped from Target");
                                 chgByMigrations++;
-                                flagText.Add(new Result(databaseObject2.Name, "Eliminado del Destino"));
+                                flagText.Add(new Result(databaseObject.Name, "Eliminado del Destino"));
                             }
                             else
                             {
                                 FastConsole.ForegroundColor = ConsoleColor.Red;
                                 this.WriteLog(resultLogWriter, "Missing in Target".PadRight(21) + "\t");
                                 FastConsole.ForegroundColor = ConsoleColor.Gray;
-                                this.WriteLog(sourceLogWriter, databaseObject2, databaseObject2.SourceDefinition);
-                                this.WriteLog(targetLogWriter, databaseObject2, "NOT FOUND");
+                                this.WriteLog(sourceLogWriter, databaseObject, databaseObject.SourceDefinition);
+                                this.WriteLog(targetLogWriter, databaseObject, "NOT FOUND");
                                 numNfs++;
-                                flagText.Add(new Result(databaseObject2.Name, "Falta en Destino"));
+                                flagText.Add(new Result(databaseObject.Name, "Falta en Destino"));
                             }
 
                             FastConsole.ForegroundColor = ConsoleColor.Gray;
                         }
-                        else if (databaseObject2.TargetDefinition.Contains("TEMPORARY OBJECT, DELETE AFTER ALL OBJECTS ARE CREATED"))
+                        else if (databaseObject.TargetDefinition.Contains("TEMPORARY OBJECT, DELETE AFTER ALL OBJECTS ARE CREATED"))
                         {
                             FastConsole.ForegroundColor = ConsoleColor.Red;
                             this.WriteLog(resultLogWriter, "Not Created in Target".PadRight(21) + "\t");
                             FastConsole.ForegroundColor = ConsoleColor.Gray;
-                            this.WriteLog(sourceLogWriter, databaseObject2, databaseObject2.SourceDefinition);
-                            this.WriteLog(targetLogWriter, databaseObject2, databaseObject2.TargetDefinition);
+                            this.WriteLog(sourceLogWriter, databaseObject, databaseObject.SourceDefinition);
+                            this.WriteLog(targetLogWriter, databaseObject, databaseObject.TargetDefinition);
                             numNCs++;
-                            flagText.Add(new Result(databaseObject2.Name, "No creado en Destino"));
+                            flagText.Add(new Result(databaseObject.Name, "No creado en Destino"));
                         }
                         else
                         {
                             // Compares the cleaned forms. A non-null result means the two bodies
                             // differ after normalization.
-                            string comparison = this.Compare(databaseObject2.SourceDefinitionClean, databaseObject2.TargetDefinitionClean);
+                            string comparison = this.Compare(databaseObject.SourceDefinitionClean, databaseObject.TargetDefinitionClean);
                             if (comparison != null)
                             {
                                 // Without scripts there is nothing to say which side changed, so
@@ -354,44 +354,44 @@ namespace SpCompare.BusinessLogic
                                 {
                                     FastConsole.ForegroundColor = ConsoleColor.Yellow;
                                     this.WriteLog(resultLogWriter, "Changed".PadRight(21) + "\t");
-                                    this.WriteLog(sourceLogWriter, databaseObject2, databaseObject2.SourceDefinition);
-                                    this.WriteLog(targetLogWriter, databaseObject2, databaseObject2.TargetDefinition);
-                                    planWarnings += this.HasPlanWarnigs(checkPlan, databaseObject2, resultLogWriter);
+                                    this.WriteLog(sourceLogWriter, databaseObject, databaseObject.SourceDefinition);
+                                    this.WriteLog(targetLogWriter, databaseObject, databaseObject.TargetDefinition);
+                                    planWarnings += this.HasPlanWarnings(checkPlan, databaseObject, resultLogWriter);
                                     this.WriteLogBlock(resultLogWriter, comparison);
                                     numDiffs++;
-                                    flagText.Add(new Result(databaseObject2.Name, "Distinto"));
+                                    flagText.Add(new Result(databaseObject.Name, "Distinto"));
                                 }
-                                else if (this.HasChangedFromDefinition(databaseObject2, databaseObject2.SourceDefinitionClean, origDefTask.Result, out string comparison2, out string originalSp))
+                                else if (this.HasChangedFromDefinition(databaseObject, databaseObject.SourceDefinitionClean, origDefTask.Result, out string scriptComparison, out string originalSp))
                                 {
                                     FastConsole.ForegroundColor = ConsoleColor.Red;
 
-                                    if (comparison2 == StoreProcedureComparer.notFoundInOriginal)
+                                    if (scriptComparison == StoreProcedureComparer.notFoundInOriginal)
                                     {
                                         this.WriteLog(resultLogWriter, "New In Source".PadRight(21) + "\t");
-                                        flagText.Add(new Result(databaseObject2.Name, "Nuevo en producción"));
+                                        flagText.Add(new Result(databaseObject.Name, "Nuevo en producción"));
                                         numNews++;
                                     }
                                     else
                                     {
                                         this.WriteLog(resultLogWriter, "Changed In Source".PadRight(21) + "\t");
-                                        flagText.Add(new Result(databaseObject2.Name, "Modificado en producción"));
+                                        flagText.Add(new Result(databaseObject.Name, "Modificado en producción"));
                                         numOms++;
                                     }
-                                    this.WriteLog(sourceLogWriter, databaseObject2, databaseObject2.SourceDefinition);
-                                    this.WriteLog(targetLogWriter, databaseObject2, databaseObject2.TargetDefinition);
-                                    this.WriteLog(originalLogWriter, databaseObject2, originalSp);
-                                    planWarnings += this.HasPlanWarnigs(checkPlan, databaseObject2, resultLogWriter);
-                                    this.WriteLogBlock(resultLogWriter, "Source vs Target", comparison, "Script vs Source", comparison2);
+                                    this.WriteLog(sourceLogWriter, databaseObject, databaseObject.SourceDefinition);
+                                    this.WriteLog(targetLogWriter, databaseObject, databaseObject.TargetDefinition);
+                                    this.WriteLog(originalLogWriter, databaseObject, originalSp);
+                                    planWarnings += this.HasPlanWarnings(checkPlan, databaseObject, resultLogWriter);
+                                    this.WriteLogBlock(resultLogWriter, "Source vs Target", comparison, "Script vs Source", scriptComparison);
                                 }
                                 else
                                 {
                                     FastConsole.ForegroundColor = ConsoleColor.Yellow;
                                     this.WriteLog(resultLogWriter, "Changed by Migration".PadRight(21) + "\t");
-                                    flagText.Add(new Result(databaseObject2.Name, "Modificado por la migración"));
-                                    this.WriteLog(sourceLogWriter, databaseObject2, databaseObject2.SourceDefinition);
-                                    this.WriteLog(targetLogWriter, databaseObject2, databaseObject2.TargetDefinition);
-                                    this.WriteLog(originalLogWriter, databaseObject2, originalSp);
-                                    planWarnings += this.HasPlanWarnigs(checkPlan, databaseObject2, resultLogWriter);
+                                    flagText.Add(new Result(databaseObject.Name, "Modificado por la migración"));
+                                    this.WriteLog(sourceLogWriter, databaseObject, databaseObject.SourceDefinition);
+                                    this.WriteLog(targetLogWriter, databaseObject, databaseObject.TargetDefinition);
+                                    this.WriteLog(originalLogWriter, databaseObject, originalSp);
+                                    planWarnings += this.HasPlanWarnings(checkPlan, databaseObject, resultLogWriter);
                                     this.WriteLogBlock(resultLogWriter, comparison);
                                     chgByMigrations++;
                                 }
@@ -401,19 +401,19 @@ namespace SpCompare.BusinessLogic
                             {
                                 FastConsole.ForegroundColor = ConsoleColor.Green;
                                 this.WriteLog(resultLogWriter, "Ok".PadRight(21) + "\t");
-                                int planWarning = this.HasPlanWarnigs(checkPlan, databaseObject2, resultLogWriter);
+                                int planWarning = this.HasPlanWarnings(checkPlan, databaseObject, resultLogWriter);
                                 planWarnings += planWarning;
                                 if (planWarning > 0)
                                 {
                                     FastConsole.ForegroundColor = ConsoleColor.Yellow;
                                 }
-                                this.WriteLog(sourceLogWriter, databaseObject2, databaseObject2.SourceDefinition);
-                                this.WriteLog(targetLogWriter, databaseObject2, databaseObject2.TargetDefinition);
+                                this.WriteLog(sourceLogWriter, databaseObject, databaseObject.SourceDefinition);
+                                this.WriteLog(targetLogWriter, databaseObject, databaseObject.TargetDefinition);
                                 // Called only to obtain originalSp for the Original report; its
                                 // result is ignored. It dereferences definitionIndex, which is
                                 // only set when scripts were found.
-                                this.HasChangedFromDefinition(databaseObject2, databaseObject2.SourceDefinitionClean, origDefTask.Result, out string comparison3, out string originalSp);
-                                this.WriteLog(originalLogWriter, databaseObject2, originalSp);
+                                this.HasChangedFromDefinition(databaseObject, databaseObject.SourceDefinitionClean, origDefTask.Result, out _, out string originalSp);
+                                this.WriteLog(originalLogWriter, databaseObject, originalSp);
                                 oks++;
                             }
                         }
@@ -432,10 +432,10 @@ namespace SpCompare.BusinessLogic
                 origDefTask.Wait();
                 foreach (OleDbConnection cn in this.dbConnsObjDef.Values)
                     cn.Dispose();
-                foreach (OleDbConnection cn in this.dbConsChkPlan.Values)
+                foreach (OleDbConnection cn in this.dbConnsChkPlan.Values)
                     cn.Dispose();
                 this.dbConnsObjDef.Clear();
-                this.dbConsChkPlan.Clear();
+                this.dbConnsChkPlan.Clear();
 
                 this.WriteLogLine(resultLogWriter);
                 this.WriteLogLine(resultLogWriter);
@@ -472,10 +472,9 @@ namespace SpCompare.BusinessLogic
                         await sw.WriteLineAsync("  <SearchText>");
                         foreach (Result r in flagText)
                         {
-                            string term = r.Name;
                             // Keeps only the part after the first '.', which drops the schema.
-                            string term2 = term.Substring(term.IndexOf('.') + 1);
-                            await sw.WriteLineAsync($"    <SearchText Group=\"SpCompare-{sourceDb}\" LogCall=\"true\" Text=\"{term2}\"/>");
+                            string objectName = r.Name.Substring(r.Name.IndexOf('.') + 1);
+                            await sw.WriteLineAsync($"    <SearchText Group=\"SpCompare-{sourceDb}\" LogCall=\"true\" Text=\"{objectName}\"/>");
                         }
                         await sw.WriteLineAsync("  </SearchText>");
                         await sw.WriteLineAsync("</Config>");
@@ -655,18 +654,18 @@ alter\s+((proc(edure)?)|(func(tion)?)|(trigger)|(view))
             else
             {
                 StringBuilder sb = new StringBuilder();
-                bool founded = false;
+                bool found = false;
                 string[] objectTypes = new string[] { "StoredProcedures", "Functions_Inline", "Functions_Scalar", "Functions_Table", "Triggers", "Views" };
                 foreach (string objectType in objectTypes)
                 {
                     string path = Path.Combine(Path.Combine(definitionPath, objectType), objectType + ".sql");
                     if (File.Exists(path))
                     {
-                        founded = true;
+                        found = true;
                         sb.AppendLine(File.ReadAllText(path, FileEncoding));
                     }
                 }
-                if (founded)
+                if (found)
                     fullText = sb.ToString();
             }
 
@@ -768,7 +767,7 @@ alter\s+((proc(edure)?)|(func(tion)?)|(trigger)|(view))
         /// Counts 1 only for procedures that have a non-empty warning. Errors about # temp tables
         /// are ignored, since those tables exist only at run time.
         /// </summary>
-        private int HasPlanWarnigs(bool checkPlan, DatabaseObject databaseObject, StreamWriter resultLogWriter)
+        private int HasPlanWarnings(bool checkPlan, DatabaseObject databaseObject, StreamWriter resultLogWriter)
         {
             int planWarnings = 0;
             if (checkPlan && databaseObject.Type == "P ")
@@ -955,21 +954,21 @@ alter\s+((proc(edure)?)|(func(tion)?)|(trigger)|(view))
 
                         // Rewrites the header to a canonical form, so that differences in how the
                         // object was created or altered do not count.
-                        string sourceDefinition = StoreProcedureComparer.regexCreateProcedureWithName.Replace(
+                        string definition = StoreProcedureComparer.regexCreateProcedureWithName.Replace(
                             sb.ToString(),
                             "CREATE " + type + " [" + schema.Replace("]", "]]").Replace("[", "[[") + "].[" + name.Replace("]", "]]").Replace("[", "[[") + "]"
                             );
 
                         if (isSource)
-                            databaseObject.SourceDefinition = sourceDefinition;
+                            databaseObject.SourceDefinition = definition;
                         else
-                            databaseObject.TargetDefinition = sourceDefinition;
+                            databaseObject.TargetDefinition = definition;
 
                         sb.Length = 0;
                         bool inComment = false;
                         // Splitting on both '\r' and '\n' and dropping empty entries means blank
                         // lines never add separators.
-                        foreach (string line in sourceDefinition.Split(new char[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries))
+                        foreach (string line in definition.Split(new char[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries))
                         {
                             string cleanLine = this.CleanLine(ref inComment, line);
                             if (cleanLine.Length > 0)
@@ -1008,7 +1007,7 @@ alter\s+((proc(edure)?)|(func(tion)?)|(trigger)|(view))
         /// </summary>
         private void CheckPlan(string threadId, string connString, DatabaseObject databaseObject)
         {
-            if (!this.dbConsChkPlan.TryGetValue(threadId + connString, out OleDbConnection cn))
+            if (!this.dbConnsChkPlan.TryGetValue(threadId + connString, out OleDbConnection cn))
             {
                 cn = new OleDbConnection(connString);
                 try
@@ -1026,7 +1025,7 @@ alter\s+((proc(edure)?)|(func(tion)?)|(trigger)|(view))
                     databaseObject.PlanWarning = "Warning   " + e.Message;
                     return;
                 }
-                _ = this.dbConsChkPlan.TryAdd(threadId + connString, cn);
+                _ = this.dbConnsChkPlan.TryAdd(threadId + connString, cn);
             }
 
             // With SHOWPLAN_XML on, the procedure is compiled but not run. Any compile error, such
