@@ -941,16 +941,16 @@ alter\s+((proc(edure)?)|(func(tion)?)|(trigger)|(view))
                     if (!cached)
                     {
                         cn.Open();
-                        _ = this.dbConnsObjDef.TryAdd(threadId + connString, cn);
+                        this.dbConnsObjDef.TryAdd(threadId + connString, cn);
                     }
                     // Brackets in the names are doubled so that unusual names pass to sp_helptext
                     // as a single quoted identifier.
-                    _ = cm.Parameters.AddWithValue("@objname", $"[{schema.Replace("]", "]]").Replace("[", "[[")}].[{name.Replace("]", "]]").Replace("[", "[[")}]");
+                    cm.Parameters.AddWithValue("@objname", $"[{schema.Replace("]", "]]").Replace("[", "[[")}].[{name.Replace("]", "]]").Replace("[", "[[")}]");
                     cm.CommandTimeout = this.CommandTimeout;
                     using (OleDbDataReader dr = cm.ExecuteReader())
                     {
                         while (dr.Read())
-                            _ = sb.Append(dr.GetString(0));
+                            sb.Append(dr.GetString(0));
 
                         // Rewrites the header to a canonical form, so that differences in how the
                         // object was created or altered do not count.
@@ -975,7 +975,7 @@ alter\s+((proc(edure)?)|(func(tion)?)|(trigger)|(view))
                             {
                                 if (sb.Length > 0 && StoreProcedureComparer.noSpaceNeeded.IndexOf(sb[sb.Length - 1]) == -1 && StoreProcedureComparer.noSpaceNeeded.IndexOf(cleanLine[0]) == -1)
                                     sb.Append(' ');
-                                _ = sb.Append(cleanLine);
+                                sb.Append(cleanLine);
                             }
                         }
                         if (isSource)
@@ -986,7 +986,7 @@ alter\s+((proc(edure)?)|(func(tion)?)|(trigger)|(view))
                 }
                 catch (OleDbException e)
                 {
-                    _ = sb.AppendLine("Error: " + e.Message);
+                    sb.AppendLine("Error: " + e.Message);
                     if (isSource)
                     {
                         databaseObject.SourceDefinition = sb.ToString();
@@ -1015,7 +1015,7 @@ alter\s+((proc(edure)?)|(func(tion)?)|(trigger)|(view))
                     cn.Open();
                     using (OleDbCommand cm = new OleDbCommand("SET SHOWPLAN_XML ON", cn) { CommandTimeout = this.CommandTimeout })
                     {
-                        _ = cm.ExecuteNonQuery();
+                        cm.ExecuteNonQuery();
                     }
                 }
                 catch (OleDbException e)
@@ -1025,7 +1025,7 @@ alter\s+((proc(edure)?)|(func(tion)?)|(trigger)|(view))
                     databaseObject.PlanWarning = "Warning   " + e.Message;
                     return;
                 }
-                _ = this.dbConnsChkPlan.TryAdd(threadId + connString, cn);
+                this.dbConnsChkPlan.TryAdd(threadId + connString, cn);
             }
 
             // With SHOWPLAN_XML on, the procedure is compiled but not run. Any compile error, such
@@ -1035,7 +1035,7 @@ alter\s+((proc(edure)?)|(func(tion)?)|(trigger)|(view))
                 try
                 {
                     cm.CommandTimeout = this.CommandTimeout;
-                    _ = cm.ExecuteNonQuery();
+                    cm.ExecuteNonQuery();
                     // An empty string marks a clean compile. null means the plan was never
                     // checked.
                     databaseObject.PlanWarning = string.Empty;
@@ -1121,7 +1121,7 @@ alter\s+((proc(edure)?)|(func(tion)?)|(trigger)|(view))
                     }
                     else if (lastChar != '\0' && (lastChar != ' ' || result.Length > 0))
                     {
-                        _ = result.Append(char.ToUpperInvariant(lastChar));
+                        result.Append(char.ToUpperInvariant(lastChar));
                     }
                 }
 
@@ -1130,7 +1130,7 @@ alter\s+((proc(edure)?)|(func(tion)?)|(trigger)|(view))
 
             // Flushes the last held-back character unless the line ended inside a block comment.
             if (!inComment && lastChar != '\0')
-                _ = result.Append(char.ToUpperInvariant(lastChar));
+                result.Append(char.ToUpperInvariant(lastChar));
 
             return result.ToString();
         }
