@@ -155,16 +155,16 @@ namespace SqlScripter.BusinessLogic
             if (folderReadCache == null)
                 return;
 
-            foreach (var fileOffset in folderReadCache.FileList)
+            foreach (var filename in folderReadCache.FileList)
             {
                 if (exactMatch)
                 {
-                    if (fileOffset.Equals(startsWith, StringComparison.InvariantCultureIgnoreCase))
-                        files.Add(path + "\\" + fileOffset);
+                    if (filename.Equals(startsWith, StringComparison.InvariantCultureIgnoreCase))
+                        files.Add(path + "\\" + filename);
                 }
-                else if ((startsWith == null || fileOffset.StartsWith(startsWith, StringComparison.InvariantCultureIgnoreCase)) &&
-                    (endsWith == null || fileOffset.EndsWith(endsWith, StringComparison.InvariantCultureIgnoreCase)))
-                    files.Add(path + "\\" + fileOffset);
+                else if ((startsWith == null || filename.StartsWith(startsWith, StringComparison.InvariantCultureIgnoreCase)) &&
+                    (endsWith == null || filename.EndsWith(endsWith, StringComparison.InvariantCultureIgnoreCase)))
+                    files.Add(path + "\\" + filename);
             }
 
             // Subfolders come from the disk listing, and each one gets its own reader cache entry.
@@ -266,30 +266,30 @@ namespace SqlScripter.BusinessLogic
                     context = new FolderReaderContext(isCaseSensitive) { Folder = folder };
                     // The index and the script are named after the folder itself, e.g.
                     // "Tables\Tables.split" and "Tables\Tables.sql".
-                    var indexFilename = new FileInfo(folder + "\\" + Path.GetFileName(folder) + ".split");
-                    if (indexFilename.Exists)
+                    var indexFile = new FileInfo(folder + "\\" + Path.GetFileName(folder) + ".split");
+                    if (indexFile.Exists)
                     {
                         var fileLen = 0;
                         List<FileOffset> fileIndex = new List<FileOffset>();
-                        using (var reader = indexFilename.OpenText())
+                        using (var reader = indexFile.OpenText())
                         {
                             while (reader.Peek() >= 0)
                             {
                                 // Each line is the name padded to 160, a tab, the offset, a tab,
                                 // the length. TrimEnd removes the name padding, and int.Parse
                                 // accepts the leading spaces of the numbers.
-                                var c = reader.ReadLine().Split('\t');
-                                var filename = c[0].TrimEnd();
-                                var c2 = new FileOffset
+                                var columns = reader.ReadLine().Split('\t');
+                                var filename = columns[0].TrimEnd();
+                                var fileOffset = new FileOffset
                                 {
                                     FileName = filename,
-                                    Offset = int.Parse(c[1]),
-                                    Length = int.Parse(c[2])
+                                    Offset = int.Parse(columns[1]),
+                                    Length = int.Parse(columns[2])
                                 };
-                                fileIndex.Add(c2);
+                                fileIndex.Add(fileOffset);
                                 // The expected script size is the end of the furthest entry;
                                 // entries (41,100) and (182,50) give 232.
-                                fileLen = Math.Max(fileLen, c2.Offset + c2.Length);
+                                fileLen = Math.Max(fileLen, fileOffset.Offset + fileOffset.Length);
                             }
                         }
 
@@ -327,15 +327,15 @@ namespace SqlScripter.BusinessLogic
 
                     // Every loose file is flagged FileExists. A name found only on disk gets a 0/0
                     // entry. The .sql and .split files themselves are listed here too.
-                    foreach (var filename in Directory.GetFiles(folder))
+                    foreach (var filePath in Directory.GetFiles(folder))
                     {
-                        var filename2 = Path.GetFileName(filename);
-                        if (context.FileIndex.TryGetValue(filename2, out var fileOffset))
+                        var filename = Path.GetFileName(filePath);
+                        if (context.FileIndex.TryGetValue(filename, out var fileOffset))
                             fileOffset.FileExists = true;
                         else
                         {
-                            context.FileIndex.Add(filename2, new FileOffset { FileName = filename2, FileExists = true });
-                            context.FileList.Add(filename2);
+                            context.FileIndex.Add(filename, new FileOffset { FileName = filename, FileExists = true });
+                            context.FileList.Add(filename);
                         }
                     }
 
@@ -589,7 +589,7 @@ namespace SqlScripter.BusinessLogic
 
                 if (content == null)
                 {
-                    // We're gurranteeded to have flushed or flushed+closed sql+split files here
+                    // We're guaranteed to have flushed or flushed+closed sql+split files here
                     // We changed folders. Restart loop and make sure we can no longer write to this
                     // folder until we finish closing it, because software can later reopen it for read. (Restore can)
                     currentFC = null;
@@ -641,17 +641,17 @@ namespace SqlScripter.BusinessLogic
         /// with "a.sql", the marker is 34 bytes, so the offset is 34, and with 100 content bytes
         /// the next marker starts at 134.
         /// </summary>
-        private string AppendTextToSingleFile(FolderWriterContext currentFC, FileContent currentFile)
+        private string AppendTextToSingleFile(FolderWriterContext currentFC, FileContent content)
         {
-            var fullPathFile = currentFile.PartialFileName;
+            var partialFileName = content.PartialFileName;
 
             LoadSingleFileStream(currentFC);
 
-            var marker = "\r\nGO\r\n--SqlScripter----" + fullPathFile + "\r\nGO\r\n";
+            var marker = "\r\nGO\r\n--SqlScripter----" + partialFileName + "\r\nGO\r\n";
             // GetBytes emits no preamble, so no BOM lands inside the script. Lengths are byte
             // counts, not character counts.
             var markerBytes = FileEncoding.GetBytes(marker);
-            var contentBytes = FileEncoding.GetBytes(currentFile.TextContent);
+            var contentBytes = FileEncoding.GetBytes(content.TextContent);
             var contentLen = contentBytes.Length;
 
             currentFC.SingleFileContent.Write(markerBytes, 0, markerBytes.Length);
@@ -659,11 +659,11 @@ namespace SqlScripter.BusinessLogic
             currentFC.SingleFileContent.Write(contentBytes, 0, contentLen);
             // Invariant culture keeps the numbers free of group separators. A name longer than 160
             // just widens the line, since the parser splits on tabs.
-            currentFC.SingleFileIndex.WriteLine(fullPathFile.PadRight(160) + "\t" + currentFC.SingleFileContentLen.ToString(CultureInfo.InvariantCulture).PadLeft(9) + "\t" + contentLen.ToString(CultureInfo.InvariantCulture).PadLeft(9));
+            currentFC.SingleFileIndex.WriteLine(partialFileName.PadRight(160) + "\t" + currentFC.SingleFileContentLen.ToString(CultureInfo.InvariantCulture).PadLeft(9) + "\t" + contentLen.ToString(CultureInfo.InvariantCulture).PadLeft(9));
             // This running total must equal the bytes in the .sql, or every later offset is wrong,
             // including after a reopen in Append mode.
             currentFC.SingleFileContentLen += contentLen;
-            return fullPathFile;
+            return partialFileName;
         }
 
         /// <summary>
